@@ -150,8 +150,6 @@ static void start(int ui)
         pthread_join(worker, NULL);
     atomic_store(&busy, 1);
     started = !pthread_create(&worker, NULL, check, ui ? "ui" : NULL);
-    if (!started)
-        atomic_store(&busy, 0);
 }
 
 int win_sparkle_set_eddsa_public_key(const char *text)
