@@ -50,8 +50,12 @@ static char *local(const char *address)
     const char *root = getenv("WINSPARKLE_DOWNLOADS"), *path = strstr(address, "://");
     char *out;
     path = path ? strchr(path + 3, '/') : NULL;
-    out = calloc(strlen(root ? root : "") + strlen(path ? path : "") + 1, 1);
-    sprintf(out, "%s%s", root ? root : "", path ? path : "");
+    if (!root)
+        root = "";
+    if (!path)
+        path = "";
+    out = calloc(strlen(root) + strlen(path) + 1, 1);
+    sprintf(out, "%s%s", root, path);
     return out;
 }
 
@@ -82,7 +86,7 @@ static char *cut(char *value)
 
 static void *check(void *ui)
 {
-    char *feed = local(url), *text = NULL, *best = NULL, *found = NULL, *tag;
+    char *feed = local(url), *text = NULL, *best = NULL, *found = NULL, *tag, *end;
     FILE *f = fopen(feed, "rb");
     if (f && !fseek(f, 0, SEEK_END))
     {
@@ -93,9 +97,9 @@ static void *check(void *ui)
     }
     if (f)
         fclose(f);
-    for (tag = text; tag && (tag = strstr(tag, "<enclosure")) && strchr(tag, '>'); )
+    for (tag = text; tag && (tag = strstr(tag, "<enclosure")) && (end = strchr(tag, '>')); tag = end + 1)
     {
-        char *end = strchr(tag, '>'), *link, *number;
+        char *link, *number;
         *end = 0;
         link = strstr(tag, "url=\"");
         number = strstr(tag, "sparkle:version=\"");
@@ -104,7 +108,6 @@ static void *check(void *ui)
             best = number;
             found = link;
         }
-        tag = end + 1;
     }
     if (!text)
     {
