@@ -124,12 +124,12 @@ sealed class Updater : IDisposable
                     stillReady()
                 )
                 {
-                    var s = new ProcessStartInfo(path, "/STOCKOUTBOXUPDATE");
-                    s.UseShellExecute = true;
+                    var startInfo = new ProcessStartInfo(path, "/STOCKOUTBOXUPDATE");
+                    startInfo.UseShellExecute = true;
                     // With shell execute, Process.Start may return null when no new process is
                     // started, and that case falls through to cancel.
-                    using (var x = Process.Start(s))
-                        if (x != null)
+                    using (var installer = Process.Start(startInfo))
+                        if (installer != null)
                             return 1;
                 }
             }
@@ -150,15 +150,15 @@ sealed class Updater : IDisposable
             return;
         // Trim drops surrounding whitespace, such as a trailing newline. A missing file or invalid
         // Base64 throws here.
-        var k = File.ReadAllText(
+        var key = File.ReadAllText(
             Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update-public-key.txt")
         )
         .Trim();
         // An EdDSA public key is 32 bytes, so any other decoded length is rejected before the
         // library sees it. The library's own setter must also return 1.
         if (
-            Convert.FromBase64String(k).Length != 32 ||
-            win_sparkle_set_eddsa_public_key(k) != 1
+            Convert.FromBase64String(key).Length != 32 ||
+            win_sparkle_set_eddsa_public_key(key) != 1
         )
             throw new InvalidOperationException(
                 "Stock Outbox update signing key is invalid."
