@@ -99,8 +99,8 @@ sealed class Updater : IDisposable
     public Updater(
         Func<bool> prepare,
         Func<bool> stillReady,
-        System.Action close,
-        System.Action cancel
+        Action close,
+        Action cancel
     )
     {
         // Converts the app's answer to the native int convention: true becomes 1 and false becomes
