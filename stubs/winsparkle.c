@@ -12,11 +12,11 @@
 #include <stdlib.h>
 #include <string.h>
 
-static char *key, *url, *app, *version, *lang;
+static char *url, *app, *version;
 static int (*can_shutdown)(void);
 static void (*shutdown_request)(void);
 static int (*run_installer)(const uint16_t *path);
-static int automatic, ready, started;
+static int ready, started;
 static pthread_t worker;
 static atomic_int busy;
 
@@ -158,7 +158,6 @@ static void start(int ui)
 int win_sparkle_set_eddsa_public_key(const char *text)
 {
     // The Base64 of 32 bytes is 43 characters and one '='.
-    keep(&key, strdup(text));
     return strlen(text) == 44 && text[43] == '=' &&
         strspn(text, "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/") == 43;
 }
@@ -176,7 +175,6 @@ void win_sparkle_set_app_details(const uint16_t *company, const uint16_t *name, 
 
 void win_sparkle_set_lang(const char *language)
 {
-    keep(&lang, strdup(language));
 }
 
 void win_sparkle_set_can_shutdown_callback(int (*callback)(void))
@@ -196,7 +194,6 @@ void win_sparkle_set_user_run_installer_callback(int (*callback)(const uint16_t 
 
 void win_sparkle_set_automatic_check_for_updates(int state)
 {
-    automatic = state;
 }
 
 void win_sparkle_init(void)
@@ -219,12 +216,10 @@ void win_sparkle_cleanup(void)
 {
     if (started)
         pthread_join(worker, NULL);
-    started = ready = automatic = 0;
-    keep(&key, NULL);
+    started = ready = 0;
     keep(&url, NULL);
     keep(&app, NULL);
     keep(&version, NULL);
-    keep(&lang, NULL);
     can_shutdown = NULL;
     shutdown_request = NULL;
     run_installer = NULL;
